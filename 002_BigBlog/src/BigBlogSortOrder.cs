@@ -1,0 +1,8 @@
+namespace BigBlog;
+
+public enum BigBlogSortOrder
+{
+    Natural,
+    Ascending,
+    Descending
+}
