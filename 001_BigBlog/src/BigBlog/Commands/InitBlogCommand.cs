@@ -1,3 +1,5 @@
+using System.CommandLine;
+
 namespace BigBlog.Commands;
 
 public class InitBlogCommand : BigBlogCommand {
