@@ -60,7 +60,12 @@ public class SqliteBigBlogReader : IBigBlogReader
             sql += " WHERE " + string.Join(" AND ", whereClauses);
         }
 
-        sql += " ORDER BY p.Id ASC";
+        sql += query.SortOrder switch
+        {
+            BigBlogSortOrder.Ascending => " ORDER BY p.PostDate ASC",
+            BigBlogSortOrder.Descending => " ORDER BY p.PostDate DESC",
+            _ => " ORDER BY p.Id ASC"
+        };
 
         if (query.PageSize != -1)
         {
@@ -80,6 +85,7 @@ public class SqliteBigBlogReader : IBigBlogReader
         while (reader.Read())
         {
             var post = ReadBlogPost(reader);
+            post.Categories = await GetCategoriesForPostAsync(connection, post.Id);
             posts.Add(post);
         }
 
