@@ -54,12 +54,12 @@ namespace BigBlog
         protected virtual string SanitizeSlug(string input)
         {
             // For example, "Hello  World-2!" becomes "Hello_World-2!" and stays the same after
-            // underscores are collapsed. The next step drops "-" and "!" to give "Hello_World2",
-            // which is lowercased to "hello_world2". Underscores are word characters, so they
+            // underscores are collapsed. The next step drops "!" to give "Hello_World-2",
+            // which is lowercased to "hello_world-2". Underscores are word characters, so they
             // survive the third step.
             string result = Regex.Replace(input, @"[\s]+", "_");
             result = Regex.Replace(result, @"[_]+", "_");
-            result = Regex.Replace(result, @"[\W-]+", "");
+            result = Regex.Replace(result, @"[^\w-]+", "");
             return result.ToLowerInvariant();
         }
 

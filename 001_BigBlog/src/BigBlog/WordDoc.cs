@@ -92,9 +92,8 @@ namespace BigBlog
             // If no slug was found in properties, derive one from the file name
             if (string.IsNullOrEmpty(_slug))
             {
-                // fileName is used with its extension, so "post.docx" becomes "postdocx" because
-                // the dot is removed. Without fileName, the path's name loses its extension first.
-                var fileNameForSlug = fileName ?? Path.GetFileNameWithoutExtension(filePath);
+                // The name loses its folder and extension, so "posts/post.docx" becomes "post".
+                var fileNameForSlug = Path.GetFileNameWithoutExtension(fileName ?? filePath);
                 _slug = SanitizeSlug(fileNameForSlug);
             }
         }

@@ -17,9 +17,9 @@ public class AddPostCommand : BigBlogCommand
 
         var verboseOption = AddVerboseOption();
 
-        this.SetHandler(async (path, dir, exclude, include, categories, verbose) =>
+        this.SetHandler((path, dir, exclude, include, categories, verbose) =>
         {
-            await ExecuteAsync(path!, dir!, exclude!, include!, categories!, verbose);
+            return ExecuteAsync(path!, dir!, exclude!, include!, categories!, verbose);
         },
             pathArgument, dirOption, excludeOption, includeOption, categoryOption, verboseOption);
     }
@@ -226,7 +226,7 @@ public class AddPostCommand : BigBlogCommand
                 return dt;
             }
         }
-        return DateTime.MinValue;
+        return dateText ?? DateTime.MinValue;
     }
 
     protected MarkdownDoc? OpenMarkdown(string path)

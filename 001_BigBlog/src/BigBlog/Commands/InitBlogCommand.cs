@@ -9,8 +9,8 @@ public class InitBlogCommand : BigBlogCommand {
         var category = AddCategoryOption();
         var verbose = AddVerboseOption();
 
-        this.SetHandler(async (path, category, force, verbose) => {
-                await ExecuteAsync(path, category, force, verbose);
+        this.SetHandler((path, category, force, verbose) => {
+                return ExecuteAsync(path, category, force, verbose);
             }, path, category, force, verbose
         );
     }

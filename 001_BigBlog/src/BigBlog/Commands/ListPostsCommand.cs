@@ -15,8 +15,8 @@ public class ListPostsCommand : BigBlogCommand {
         var force = AddForceOption();
         var verbose = AddVerboseOption();
 
-        this.SetHandler(async (path, page, pageSize, json, output, force, verbose) => {
-                await ExecuteAsync(path, page, pageSize, json, output, force, verbose);
+        this.SetHandler((path, page, pageSize, json, output, force, verbose) => {
+                return ExecuteAsync(path, page, pageSize, json, output, force, verbose);
             }, path, page, pageSize, json, output, force, verbose
         );
     }

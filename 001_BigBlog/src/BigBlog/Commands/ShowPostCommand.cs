@@ -14,8 +14,8 @@ public class ShowPostCommand : BigBlogCommand {
         var force = AddForceOption();
         var verbose = AddVerboseOption();
 
-        this.SetHandler(async (path, post, json, output, force, verbose) => {
-                await Execute(path, post, json, output, force, verbose);
+        this.SetHandler((path, post, json, output, force, verbose) => {
+                return Execute(path, post, json, output, force, verbose);
             }, path, post, json, output, force, verbose
         );
     }
@@ -66,7 +66,7 @@ public class ShowPostCommand : BigBlogCommand {
             }
             else {
                 VerboseWriteLine(verbose, "Displaying JSON output:");
-                WriteLine(jsonString);
+                Console.WriteLine(jsonString);
             }
 
             return 0;
