@@ -10,8 +10,8 @@ public class LibraryTests : TempFolder
     {
         var writer = new SqliteBigBlogWriter(BlogPath);
         await writer.CreateTablesAsync();
-        await writer.AddPostAsync(new BlogPost { Title = "March", Slug = "spring", PostDate = new DateTime(2024, 3, 1), Categories = new[] { "news" } });
         await writer.AddPostAsync(new BlogPost { Title = "January", Slug = "winter", PostDate = new DateTime(2024, 1, 1), Categories = new[] { "news", "tech" } });
+        await writer.AddPostAsync(new BlogPost { Title = "March", Slug = "spring", PostDate = new DateTime(2024, 3, 1), Categories = new[] { "news" } });
         await writer.AddPostAsync(new BlogPost { Title = "Old", Slug = "spring", PostDate = new DateTime(2023, 3, 1) });
         return writer;
     }
@@ -26,7 +26,7 @@ public class LibraryTests : TempFolder
 
         var reader = services.GetRequiredService<IBigBlogReader>();
 
-        Assert.Equal(new[] { "March", "January", "Old" }, Titles(await reader.GetAllPostsAsync()));
+        Assert.Equal(new[] { "January", "March", "Old" }, Titles(await reader.GetAllPostsAsync()));
         Assert.Throws<ArgumentNullException>(() => new ServiceCollection().AddBigBlog(""));
     }
 
@@ -36,15 +36,15 @@ public class LibraryTests : TempFolder
         var blog = await ThreePosts();
 
         var news = await blog.GetCategoryPostsAsync("news");
-        Assert.Equal(new[] { "March", "January" }, Titles(news));
-        Assert.Equal(new[] { "news", "tech" }, news[1].Categories);
+        Assert.Equal(new[] { "January", "March" }, Titles(news));
+        Assert.Equal(new[] { "news", "tech" }, news[0].Categories);
         Assert.Equal(new[] { "March" }, Titles(await blog.FindDatedPostsAsync(2024, "spring")));
         Assert.Equal(new[] { "January" }, Titles(await blog.QueryPostsAsync(
             new BigBlogQuery(1, -1, startDate: new DateTime(2023, 6, 1), endDate: new DateTime(2024, 2, 1)))));
-        Assert.Equal(new[] { "January" }, Titles(await blog.QueryPostsAsync(new BigBlogQuery(2, 1))));
+        Assert.Equal(new[] { "March" }, Titles(await blog.QueryPostsAsync(new BigBlogQuery(2, 1))));
         Assert.Equal(new[] { "Old", "January", "March" }, Titles(await blog.QueryPostsAsync(new BigBlogQuery(1, -1, sortOrder: BigBlogSortOrder.Ascending))));
         Assert.Equal(new[] { "March", "January", "Old" }, Titles(await blog.QueryPostsAsync(new BigBlogQuery(1, -1, sortOrder: BigBlogSortOrder.Descending))));
-        Assert.Equal(new[] { "March", "January", "Old" }, Titles(await blog.QueryPostsAsync(new BigBlogQuery(1, -1, sortOrder: BigBlogSortOrder.Natural))));
+        Assert.Equal(new[] { "January", "March", "Old" }, Titles(await blog.QueryPostsAsync(new BigBlogQuery(1, -1, sortOrder: BigBlogSortOrder.Natural))));
     }
 
     [Fact]
@@ -52,7 +52,7 @@ public class LibraryTests : TempFolder
     {
         var blog = await ThreePosts();
 
-        var post = await blog.GetPostAsync(2);
+        var post = await blog.GetPostAsync(1);
         Assert.Equal(("January", "winter", new DateTime(2024, 1, 1)), (post.Title, post.Slug, post.PostDate));
         Assert.Equal(new[] { "news", "tech" }, post.Categories);
         Assert.Null(await blog.GetPostAsync(99));
