@@ -26,10 +26,10 @@ public class Display
 
         if (choice != "y" && choice != "Y")
         {
-            return true;
+            return false;
         }
 
-        return false;
+        return true;
     }
 
     public void WriteLine(bool verbose, string text)

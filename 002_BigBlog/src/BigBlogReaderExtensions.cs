@@ -23,7 +23,7 @@ public static class BigBlogReaderExtensions
         ArgumentNullException.ThrowIfNull(blog);
 
         var startDate = new DateTime(year, 1, 1);
-        var endDate = startDate.AddYears(1);
+        var endDate = startDate.AddYears(1).AddSeconds(-1);
         var query = new BigBlogQuery(page: 1, pageSize: -1, startDate: startDate, endDate: endDate, slug: slug);
         return blog.QueryPostsAsync(query);
     }

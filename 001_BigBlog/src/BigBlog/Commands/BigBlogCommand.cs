@@ -156,7 +156,7 @@ public class BigBlogCommand : Command {
     }
 
     protected void VerboseWriteLine(bool verbose, string text) {
-        if (verbose) AnsiConsole.Markup("[bold yellow]==> [/][grey]" + text + "[/]\n");
+        if (verbose) AnsiConsole.Markup("[bold yellow]==> [/][grey]" + Markup.Escape(text) + "[/]\n");
     }
 
     protected void VerboseWriteLine(bool verbose, string text, params object[] args) {
@@ -175,9 +175,9 @@ public class BigBlogCommand : Command {
         Console.Write(message);
         var Reply = Console.ReadLine();
 
-        if (Reply is "y" or "Y") return false;
+        if (Reply is "y" or "Y") return true;
 
-        return true;
+        return false;
     }
 
     /// <summary>

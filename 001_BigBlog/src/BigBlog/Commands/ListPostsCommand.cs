@@ -165,7 +165,7 @@ public class ListPostsCommand : BigBlogCommand {
             foreach (var post in posts) {
                 table.AddRow(
                     post.Id.ToString(),
-                    post.Title,
+                    Markup.Escape(post.Title ?? string.Empty),
                     post.PostDate.ToString("yyyy-MM-dd"),
                     (post.Content?.Length ?? 0).ToString()
                 );

@@ -94,7 +94,7 @@ public class ShowPostCommand : BigBlogCommand {
             table.AddColumn("Field");
             table.AddColumn("Value");
             table.AddRow("ID", blogPost.Id.ToString());
-            table.AddRow("Title", blogPost.Title);
+            table.AddRow("Title", Markup.Escape(blogPost.Title ?? string.Empty));
             table.AddRow("Content", Markup.Escape(blogPost.Content ?? string.Empty));
 
             AnsiConsole.Write(table);
