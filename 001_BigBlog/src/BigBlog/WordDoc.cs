@@ -71,7 +71,7 @@ namespace BigBlog
             // Clean up the markdown content
             _content = markdown.ToString().Trim();
             // The Trim removes the blank lines that paragraphs leave at the end.
-            _html = Markdown.ToHtml(_content);
+            _html = Markdown.ToHtml(_content, new MarkdownPipelineBuilder().UsePipeTables().Build());
 
             // Set filename from filePath and handle date extraction
             if (!string.IsNullOrEmpty(fileName))
@@ -240,10 +240,10 @@ namespace BigBlog
             var style = paragraph.ParagraphProperties?.ParagraphStyleId?.Val?.Value;
 
             // Process runs within the paragraph
-            foreach (var run in paragraph.Elements<Run>())
+            foreach (var run in paragraph.Descendants<Run>().Where(r => r.Ancestors<Paragraph>().First() == paragraph))
             {
-                // Only direct Run children are read, so runs nested inside other wrappers in the
-                // paragraph are not collected.
+                // Runs inside hyperlinks and content controls are read too, but not those of
+                // paragraphs nested deeper, such as in text boxes.
                 var runText = GetRunText(run);
                 text.Append(runText);
             }
@@ -343,7 +343,8 @@ namespace BigBlog
         }
 
         /// <summary>
-        /// Determines if a paragraph belongs to a numbered list by checking its numbering level.
+        /// Determines if a paragraph belongs to a numbered list by checking the number format of
+        /// its numbering level.
         /// </summary>
         /// <param name="paragraph">The paragraph to check</param>
         /// <returns>True if the paragraph is part of a numbered list, false otherwise</returns>
@@ -354,7 +355,14 @@ namespace BigBlog
             if (numbering?.NumberingLevelReference?.Val != null)
             {
                 var level = numbering.NumberingLevelReference.Val.Value;
-                return level == 0; // Typically level 0 is the first level of numbering
+                // The level's format is found through the numbering instance and its abstract
+                // definition, and any format other than a bullet is numbered.
+                var definitions = paragraph.Ancestors<Document>().FirstOrDefault()?.MainDocumentPart?.NumberingDefinitionsPart?.Numbering;
+                var abstractId = definitions?.Elements<NumberingInstance>()
+                    .FirstOrDefault(n => n.NumberID?.Value == numbering.NumberingId?.Val?.Value)?.AbstractNumId?.Val?.Value;
+                var format = definitions?.Elements<AbstractNum>().FirstOrDefault(a => a.AbstractNumberId?.Value == abstractId)?
+                    .Elements<Level>().FirstOrDefault(l => l.LevelIndex?.Value == level)?.NumberingFormat?.Val?.Value;
+                return format != null && format != NumberFormatValues.Bullet;
             }
             return false;
         }
@@ -390,14 +398,18 @@ namespace BigBlog
             var formatting = run.RunProperties;
             if (formatting != null)
             {
-                var result = text.ToString();
+                var runText = text.ToString();
+                var result = runText.Trim();
                 // Bold wraps first and italic second, so a bold italic "x" becomes "**x**" and
-                // then "***x***".
+                // then "***x***". The markers go inside the run's leading and trailing spaces,
+                // since Markdown reads no emphasis beside a space.
+                if (result.Length == 0)
+                    return runText;
                 if (formatting.Bold != null)
                     result = $"**{result}**";
                 if (formatting.Italic != null)
                     result = $"*{result}*";
-                return result;
+                return runText.Replace(runText.Trim(), result);
             }
 
             return text.ToString();
@@ -411,7 +423,8 @@ namespace BigBlog
         private void ProcessTable(Table table, StringBuilder markdown)
         {
             // Each row becomes one pipe-delimited line, and rows whose cells are all empty are
-            // skipped.
+            // skipped. The first row written is the header, followed by the delimiter row.
+            var header = true;
             foreach (var row in table.Elements<TableRow>())
             {
                 var cells = new System.Collections.Generic.List<string>();
@@ -420,7 +433,7 @@ namespace BigBlog
                     var cellText = new StringBuilder();
                     foreach (var cellPara in cell.Elements<Paragraph>())
                     {
-                        foreach (var run in cellPara.Elements<Run>())
+                        foreach (var run in cellPara.Descendants<Run>().Where(r => r.Ancestors<Paragraph>().First() == cellPara))
                         {
                             cellText.Append(GetRunText(run));
                         }
@@ -433,6 +446,9 @@ namespace BigBlog
                 if (cells.Any(c => !string.IsNullOrEmpty(c)))
                 {
                     markdown.AppendLine($"| {string.Join(" | ", cells)} |");
+                    if (header)
+                        markdown.AppendLine($"|{string.Concat(Enumerable.Repeat(" --- |", cells.Count))}");
+                    header = false;
                 }
             }
             // A blank line after the table separates it from the next block.
