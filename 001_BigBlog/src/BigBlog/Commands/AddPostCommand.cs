@@ -152,7 +152,7 @@ public class AddPostCommand : BigBlogCommand
             }
         }
 
-        return 0;
+        return ExitCodes.Success;
     }
 
     protected IEnumerable<string> FormatCategories(string[]? categories)

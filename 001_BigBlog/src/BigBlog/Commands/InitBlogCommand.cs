@@ -27,7 +27,7 @@ public class InitBlogCommand : BigBlogCommand {
         if (Path.Exists(path)) {
             if (!force) {
                 WriteLine(@"Blog already exists. Use --force to reinitialize.");
-                return 0;
+                return ExitCodes.Success;
             }
 
             WriteLine(@"Reinitializing blog...");
@@ -48,9 +48,9 @@ public class InitBlogCommand : BigBlogCommand {
         }
         catch (Exception e) {
             WriteLine($"Failed to initialize the blog: {e.Message}");
-            return 1;
+            return ExitCodes.Failure;
         }
 
-        return 0;
+        return ExitCodes.Success;
     }
 }

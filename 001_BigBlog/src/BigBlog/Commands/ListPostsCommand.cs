@@ -33,7 +33,7 @@ public class ListPostsCommand : BigBlogCommand {
         VerboseWriteLine(verbose, $"Looking for blog at: {path}");
         if (!Path.Exists(path)) {
             Console.WriteLine("File does not exist");
-            return -1;
+            return ExitCodes.BlogNotFound;
         }
 
         VerboseWriteLine(verbose, "Blog file found! Opening blog reader...");
@@ -176,6 +176,6 @@ public class ListPostsCommand : BigBlogCommand {
         }
 
         VerboseWriteLine(verbose, "List command completed successfully!");
-        return 0;
+        return ExitCodes.Success;
     }
 }

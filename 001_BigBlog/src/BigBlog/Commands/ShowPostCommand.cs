@@ -27,7 +27,7 @@ public class ShowPostCommand : BigBlogCommand {
         // Open blog
         if (!Path.Exists(path)) {
             WriteLine("File does not exist");
-            return -1;
+            return ExitCodes.BlogNotFound;
         }
 
         var reader = OpenBlogReader(path);
@@ -69,7 +69,7 @@ public class ShowPostCommand : BigBlogCommand {
                 Console.WriteLine(jsonString);
             }
 
-            return 0;
+            return ExitCodes.Success;
         }
 
         if (!string.IsNullOrEmpty(output)) {
@@ -100,6 +100,6 @@ public class ShowPostCommand : BigBlogCommand {
             AnsiConsole.Write(table);
         }
 
-        return 0;
+        return ExitCodes.Success;
     }
 }
