@@ -22,8 +22,6 @@ public class ShowPostCommand : BigBlogCommand {
 
     protected virtual async Task<int> Execute(string path, int id, bool json, string output, bool force,
         bool verbose) {
-        new Display(null);
-
         // Open blog
         if (!Path.Exists(path)) {
             WriteLine("File does not exist");
