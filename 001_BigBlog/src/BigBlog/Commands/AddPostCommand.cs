@@ -205,19 +205,19 @@ public class AddPostCommand : BigBlogCommand
         }
         return defaultValue;
     }
-    protected string FormatTitle( string mdFilename, string titleText )
+    protected string FormatTitle( string fileName, string titleText )
     {
         if (!string.IsNullOrEmpty(titleText))
         {
             return titleText;
         }
 
-        return Path.GetFileNameWithoutExtension(mdFilename).Replace("-", " ").Replace("_", " ");
+        return Path.GetFileNameWithoutExtension(fileName).Replace("-", " ").Replace("_", " ");
     }
-    public DateTime FormatPublish(string mdFilename, DateTime? dateText)
+    public DateTime FormatPublish(string fileName, DateTime? datePublished)
     {
         Regex reFile = new Regex(@"^(\d{4})[-_](\d{2})[-_](\d{2})");
-        var m = reFile.Match(mdFilename);
+        var m = reFile.Match(fileName);
         if (m.Success)
         {
             var dateString = m.Value.Replace('_', '-');
@@ -226,7 +226,7 @@ public class AddPostCommand : BigBlogCommand
                 return dt;
             }
         }
-        return dateText ?? DateTime.MinValue;
+        return datePublished ?? DateTime.MinValue;
     }
 
     protected MarkdownDoc? OpenMarkdown(string path)

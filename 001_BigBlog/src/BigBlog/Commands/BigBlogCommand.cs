@@ -173,9 +173,9 @@ public class BigBlogCommand : Command {
 
     public bool Confirm(string message) {
         Console.Write(message);
-        var Reply = Console.ReadLine();
+        var reply = Console.ReadLine();
 
-        if (Reply is "y" or "Y") return true;
+        if (reply is "y" or "Y") return true;
 
         return false;
     }
