@@ -427,7 +427,7 @@ namespace BigBlog
             var header = true;
             foreach (var row in table.Elements<TableRow>())
             {
-                var cells = new System.Collections.Generic.List<string>();
+                var cells = new List<string>();
                 foreach (var cell in row.Elements<TableCell>())
                 {
                     var cellText = new StringBuilder();

@@ -173,7 +173,7 @@ public class AddPostCommand : BigBlogCommand
             return slugText;
         }
         var normalized = title.ToLowerInvariant();
-        var replaced = System.Text.RegularExpressions.Regex.Replace(normalized, @"[^\w\s-]", string.Empty);
+        var replaced = Regex.Replace(normalized, @"[^\w\s-]", string.Empty);
         return replaced.Trim().Replace(' ', '-');
     }
 
@@ -221,7 +221,7 @@ public class AddPostCommand : BigBlogCommand
         if (m.Success)
         {
             var dateString = m.Value.Replace('_', '-');
-            if (DateTime.TryParseExact(dateString, "yyyy-MM-dd", null, System.Globalization.DateTimeStyles.None, out var dt))
+            if (DateTime.TryParseExact(dateString, "yyyy-MM-dd", null, DateTimeStyles.None, out var dt))
             {
                 return dt;
             }
